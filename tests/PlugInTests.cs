@@ -137,6 +137,30 @@ namespace Tests
         }
 
         [Fact]
+        public void UpdateSendsGeometryOnlyForChangedObjects()
+        {
+            Load();
+            File.WriteAllText(Path.Combine(folder, "version"), "9");
+            Assert.Equal(Result.Success, Run("KeyShot9Update"));
+            string first = Scene("Bracket.scene");
+            Assert.StartsWith("connect Bracket 9 10 1\nsetMeterScale 1000\nsetActiveCam Perspective\n", first);
+            Assert.Equal(5, Count(first, "setFlags 66561"));
+
+            // the rail replaced by a changed one with the same id
+            ExtrusionObject rail = (ExtrusionObject)RhinoDoc.ActiveDoc.Objects[2];
+            ExtrusionObject changed = new ExtrusionObject(rail.ExtrusionGeometry) { Name = rail.Name, RenderMeshes = rail.RenderMeshes };
+            changed.Attributes.ObjectId = rail.Id;
+            changed.Attributes.LayerIndex = rail.Attributes.LayerIndex;
+            RhinoDoc.ActiveDoc.Objects[2] = changed;
+            Assert.Equal(Result.Success, Run("KeyShot9Update"));
+            string second = Scene("Bracket.scene");
+            Assert.Equal(4, Count(second, "setFlags 65537"));
+            Assert.Contains("beginGroup Rail(" + rail.Id.ToString().ToUpper() + ")\n      setFlags 66561\n      beginTriangleObject Rail\n", second);
+            Assert.Equal(1, Count(second, "beginTriangleObject"));
+            Assert.Equal(1, Count(second, "beginNURBSObject"));
+        }
+
+        [Fact]
         public void ShowSaveDialogHelperReturnsTheDialogsAnswer()
         {
             SaveFileDialog dialog = new SaveFileDialog { FileName = "Bracket.bip" };

@@ -31,6 +31,7 @@ namespace KeyShotCommand
         {
             name = newObjectData.name;
             serialNumber = newObjectData.serialNumber;
+            visible = newObjectData.visible;
             if (material == null && newObjectData.material != null)
             {
                 material = new Rhino.DocObjects.Material();
