@@ -123,6 +123,11 @@ namespace Tests
             string scene = Scene("untitled.scene");
             Assert.StartsWith("connect  9 10 0\nsetMeterScale 1000\nsetActiveCam Perspective\nbeginCamera Perspective\n", scene);
             Assert.EndsWith("endGroup\ndisconnect\n", scene);
+
+            // with a parallel view active, the perspective one is still the camera
+            RhinoDoc.ActiveDoc.Views.ActiveView = RhinoDoc.ActiveDoc.Views[1];
+            Assert.Equal(Result.Success, Run("KeyShot9Render"));
+            Assert.Contains("\nsetActiveCam Perspective\n", Scene("untitled.scene"));
         }
 
         [Fact]
