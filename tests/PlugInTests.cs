@@ -163,6 +163,23 @@ namespace Tests
             Assert.Contains("beginGroup Rail(" + rail.Id.ToString().ToUpper() + ")\n      setFlags 66561\n      beginTriangleObject Rail\n", second);
             Assert.Equal(1, Count(second, "beginTriangleObject"));
             Assert.Equal(1, Count(second, "beginNURBSObject"));
+
+            // a texture added to the bracket's material, which had none
+            Material wood = RhinoDoc.ActiveDoc.Objects[1].GetMaterial(true);
+            Texture grain = wood.GetBitmapTexture();
+            wood.SetBitmapTexture(null);
+            Assert.Equal(Result.Success, Run("KeyShot9Update"));
+            wood.SetBitmapTexture(grain);
+            Assert.Equal(Result.Success, Run("KeyShot9Update"));
+            Assert.Contains("beginNURBSObject Bracket\n", Scene("Bracket.scene"));
+
+            // the Parts layer hidden, then shown again with its objects unchanged
+            RhinoDoc.ActiveDoc.Layers[0].IsVisible = false;
+            Assert.Equal(Result.Success, Run("KeyShot9Update"));
+            Assert.DoesNotContain("Plate", Scene("Bracket.scene"));
+            RhinoDoc.ActiveDoc.Layers[0].IsVisible = true;
+            Assert.Equal(Result.Success, Run("KeyShot9Update"));
+            Assert.Contains("beginTriangleObject Plate\n", Scene("Bracket.scene"));
         }
 
         [Fact]

@@ -461,8 +461,8 @@ namespace KeyShot
 
         public static void outputLayer(Rhino.DocObjects.Layer layer, bool parentUpdated)
         {
-            // hidden layers do not show up in the KeyShot tree
-            if (layer.IsDeleted || layer.IsVisible == false)
+            // deleted and hidden layers do not show up in the KeyShot tree; hidden ones still record their state
+            if (layer.IsDeleted)
                 return;
 
             // dirty if visiblibity, name, or other data changed

@@ -74,7 +74,7 @@ namespace KeyShotCommand
                 diff = true;
             }
             if (newObjectData.material.GetBitmapTexture() != null) {
-                if (material.GetBitmapTexture() != null && newObjectData.material.GetBitmapTexture().FileName != material.GetBitmapTexture().FileName ) {
+                if (material.GetBitmapTexture() == null || newObjectData.material.GetBitmapTexture().FileName != material.GetBitmapTexture().FileName ) {
                     diff = true;
                 }
             } else if (material.GetBitmapTexture() != null) {
