@@ -130,10 +130,10 @@ namespace KeyShotCommand
     {
         public Dictionary<System.Guid, LayerData> LayerDatas;
         
-        int keyshotVerson;
+        int keyshotVersion;
         public int KeyshotVersion
         {
-            get { return keyshotVerson; }
+            get { return keyshotVersion; }
         }
 
         /// <summary> Get the static instance of the plugin </summary>
@@ -144,7 +144,7 @@ namespace KeyShotCommand
 
         public KeyShotPlugin()
         {
-            keyshotVerson = 9;
+            keyshotVersion = 9;
             DllLoaded = KeyShot.UnsafeNativeMethods.setup();
             if (!DllLoaded)
             {
