@@ -147,13 +147,13 @@ namespace KeyShot
             float[] normals = normalList.ToArray();
             UnsafeMethods.addNormals(normals, normals.Length);
             List<float> uvsList = new List<float>();
-            foreach (Point2f uvs in mesh.TextureCoordinates)
+            foreach (Point2f uv in mesh.TextureCoordinates)
             {
-                uvsList.Add(uvs.X);
-                uvsList.Add(uvs.Y);
+                uvsList.Add(uv.X);
+                uvsList.Add(uv.Y);
             }
-            float[] uvs2 = uvsList.ToArray();
-            UnsafeMethods.addUvs(uvs2, uvs2.Length);
+            float[] uvs = uvsList.ToArray();
+            UnsafeMethods.addUvs(uvs, uvs.Length);
         }
         static void outputNURBS(NurbsSurface nurbsSurf)
         {
@@ -168,23 +168,23 @@ namespace KeyShot
             int order2 = nurbsSurf.OrderV;
             UnsafeMethods.setNURBSParams((double)domainU, (double)domainV, (double)rangeU, (double)rangeV, (int)order, (int)order2);
             nurbsSurf.KnotsU.SuperfluousKnot(true);
-            List<double> knotsU = new List<double>();
-            knotsU.Add(nurbsSurf.KnotsU[0]);
+            List<double> knotsUList = new List<double>();
+            knotsUList.Add(nurbsSurf.KnotsU[0]);
             for (int i = 0; i < nurbsSurf.KnotsU.Count; i++)
             {
-                knotsU.Add(nurbsSurf.KnotsU[i]);
+                knotsUList.Add(nurbsSurf.KnotsU[i]);
             }
-            knotsU.Add(nurbsSurf.KnotsU[nurbsSurf.KnotsU.Count - 1]);
-            double[] knotsU2 = knotsU.ToArray();
-            List<double> knots = new List<double>();
-            knots.Add(nurbsSurf.KnotsV[0]);
+            knotsUList.Add(nurbsSurf.KnotsU[nurbsSurf.KnotsU.Count - 1]);
+            double[] knotsU = knotsUList.ToArray();
+            List<double> knotsVList = new List<double>();
+            knotsVList.Add(nurbsSurf.KnotsV[0]);
             for (int i = 0; i < nurbsSurf.KnotsV.Count; i++)
             {
-                knots.Add(nurbsSurf.KnotsV[i]);
+                knotsVList.Add(nurbsSurf.KnotsV[i]);
             }
-            knots.Add(nurbsSurf.KnotsV[nurbsSurf.KnotsV.Count - 1]);
-            double[] knots2 = knots.ToArray();
-            UnsafeMethods.addSurfaceKnots(knotsU2, knotsU2.Length, knots2, knots2.Length);
+            knotsVList.Add(nurbsSurf.KnotsV[nurbsSurf.KnotsV.Count - 1]);
+            double[] knotsV = knotsVList.ToArray();
+            UnsafeMethods.addSurfaceKnots(knotsU, knotsU.Length, knotsV, knotsV.Length);
             for (int j = 0; j < nurbsSurf.Points.CountV; j++)
             {
                 for (int i = 0; i < nurbsSurf.Points.CountU; i++)
@@ -211,29 +211,29 @@ namespace KeyShot
                     foreach (BrepLoop loop in face.Loops)
                     {
                         UnsafeMethods.addTrimCount(loop.Trims.Count);
-                        int trimOutside = 0;
+                        int trimInside = 0;
                         if (loop.LoopType == BrepLoopType.Outer)
                         {
-                            trimOutside = 0;
+                            trimInside = 0;
                         }
                         else
                         {
-                            trimOutside = 1;
+                            trimInside = 1;
                         }
-                        UnsafeMethods.addTrimInside(trimOutside);
+                        UnsafeMethods.addTrimInside(trimInside);
                         foreach (BrepTrim trim in loop.Trims)
                         {
                             NurbsCurve curve = trim.ToNurbsCurve();
                             UnsafeMethods.addTrimOrder(curve.Order);
-                            List<double> knots = new List<double>();
-                            knots.Add(curve.Knots[0]);
+                            List<double> knotsList = new List<double>();
+                            knotsList.Add(curve.Knots[0]);
                             for (int k = 0; k < curve.Knots.Count; k++)
                             {
-                                knots.Add(curve.Knots[k]);
+                                knotsList.Add(curve.Knots[k]);
                             }
-                            knots.Add(curve.Knots[curve.Knots.Count - 1]);
-                            double[] knots2 = knots.ToArray();
-                            UnsafeMethods.addTrimKnots(knots2, knots2.Length);
+                            knotsList.Add(curve.Knots[curve.Knots.Count - 1]);
+                            double[] knots = knotsList.ToArray();
+                            UnsafeMethods.addTrimKnots(knots, knots.Length);
                             UnsafeMethods.addTrimDomain(curve.Domain.Min, curve.Domain.Max);
                             foreach (ControlPoint controlpoint in curve.Points)
                             {
