@@ -160,13 +160,7 @@ namespace KeyShot
             nurbsSurf.MakeRational();
             Rhino.Geometry.Interval uDomain = nurbsSurf.Domain(0);
             Rhino.Geometry.Interval vDomain = nurbsSurf.Domain(1);
-            double domainU = uDomain[0];
-            double domainV = uDomain[1];
-            double rangeU = vDomain[0];
-            double rangeV = vDomain[1];
-            int order = nurbsSurf.OrderU;
-            int order2 = nurbsSurf.OrderV;
-            UnsafeMethods.setNURBSParams((double)domainU, (double)domainV, (double)rangeU, (double)rangeV, (int)order, (int)order2);
+            UnsafeMethods.setNURBSParams(uDomain[0], uDomain[1], vDomain[0], vDomain[1], nurbsSurf.OrderU, nurbsSurf.OrderV);
             nurbsSurf.KnotsU.SuperfluousKnot(true);
             List<double> knotsUList = new List<double>();
             knotsUList.Add(nurbsSurf.KnotsU[0]);
