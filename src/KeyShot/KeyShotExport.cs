@@ -86,7 +86,7 @@ namespace KeyShot
                 {
                     UnsafeMethods.setDiffuseTexture(Encoding.UTF8.GetBytes(diffuseFilename));
                 }
-                UnsafeMethods.setDiffuseTextureScale((float)1 / (float)diffuseTexture.UvwTransform[0, 0], (float)1 / (float)diffuseTexture.UvwTransform[1, 1]);
+                UnsafeMethods.setDiffuseTextureScale(1 / (float)diffuseTexture.UvwTransform[0, 0], 1 / (float)diffuseTexture.UvwTransform[1, 1]);
             }
             Texture bumpTexture = material.GetBumpTexture();
             if ((bumpTexture != null) && (bumpTexture.Enabled) && (bumpTexture.FileName.Length > 0))
@@ -97,7 +97,7 @@ namespace KeyShot
                 {
                     UnsafeMethods.setBumpTexture(Encoding.UTF8.GetBytes(bumpFilename));
                 }
-                UnsafeMethods.setBumpTextureScale((float)1 / (float)bumpTexture.UvwTransform[0, 0], (float)1 / (float)bumpTexture.UvwTransform[1, 1]);
+                UnsafeMethods.setBumpTextureScale(1 / (float)bumpTexture.UvwTransform[0, 0], 1 / (float)bumpTexture.UvwTransform[1, 1]);
             }
             Texture opacityTexture = material.GetTransparencyTexture();
             if ((opacityTexture != null) && (opacityTexture.Enabled) && (opacityTexture.FileName.Length > 0))
@@ -108,7 +108,7 @@ namespace KeyShot
                 {
                     UnsafeMethods.setOpacityTexture(Encoding.UTF8.GetBytes(alphaFilename));
                 }
-                UnsafeMethods.setOpacityTextureScale((float)1 / (float)opacityTexture.UvwTransform[0, 0], (float)1 / (float)opacityTexture.UvwTransform[1, 1]);
+                UnsafeMethods.setOpacityTextureScale(1 / (float)opacityTexture.UvwTransform[0, 0], 1 / (float)opacityTexture.UvwTransform[1, 1]);
             }
         }
         static void outputMesh(Mesh mesh, ref int offset)
@@ -184,7 +184,7 @@ namespace KeyShot
                 for (int i = 0; i < nurbsSurf.Points.CountU; i++)
                 {
                     ControlPoint controlPoint = nurbsSurf.Points.GetControlPoint(i, j);
-                    UnsafeMethods.addSurfaceControlPoint((double)controlPoint.Location.X, (double)controlPoint.Location.Y, (double)controlPoint.Location.Z, (double)controlPoint.Weight);
+                    UnsafeMethods.addSurfaceControlPoint(controlPoint.Location.X, controlPoint.Location.Y, controlPoint.Location.Z, controlPoint.Weight);
                 }
             }
         }
@@ -288,9 +288,9 @@ namespace KeyShot
             {
                 // Have to use TryConvertBrep() here because Extrusion.ToBrep will not
                 // convert a polysurface with holes in it but this function will.
-                if (((GeometryBase)extrusion).HasBrepForm)
+                if (extrusion.HasBrepForm)
                 {
-                    brep = Brep.TryConvertBrep((GeometryBase)extrusion);
+                    brep = Brep.TryConvertBrep(extrusion);
                 }
             }
             if (brep != null)
@@ -535,13 +535,12 @@ namespace KeyShot
                 Point3d loc = camera.CameraLocation;
                 Vector3d dir = camera.CameraDirection;
                 Vector3d up = camera.CameraUp;
-                double fov = 0;
-                fov = 2 * System.Math.Atan(36 / (2 * camera.Camera35mmLensLength)) / (2 * Math.PI) * 360;
+                double fov = 2 * System.Math.Atan(36 / (2 * camera.Camera35mmLensLength)) / (2 * Math.PI) * 360;
                 // Output this camera to the bip
                 UnsafeMethods.beginCamera(Encoding.UTF8.GetBytes(camera.Name));
-                UnsafeMethods.setLocation((double)loc.X, (double)loc.Y, (double)loc.Z);
-                UnsafeMethods.setDirection((double)dir.X, (double)dir.Y, (double)dir.Z);
-                UnsafeMethods.setUp((double)up.X, (double)up.Y, (double)up.Z);
+                UnsafeMethods.setLocation(loc.X, loc.Y, loc.Z);
+                UnsafeMethods.setDirection(dir.X, dir.Y, dir.Z);
+                UnsafeMethods.setUp(up.X, up.Y, up.Z);
                 UnsafeMethods.setProjection(camera.IsParallelProjection);
                 UnsafeMethods.setFov(fov);
                 UnsafeMethods.endCamera();
@@ -558,13 +557,12 @@ namespace KeyShot
                 Point3d loc = camera.CameraLocation;
                 Vector3d dir = camera.CameraDirection;
                 Vector3d up = camera.CameraUp;
-                double fov = 0;
-                fov = 2 * System.Math.Atan(36 / (2 * camera.Camera35mmLensLength)) / (2 * Math.PI) * 360;
+                double fov = 2 * System.Math.Atan(36 / (2 * camera.Camera35mmLensLength)) / (2 * Math.PI) * 360;
                 // Output this camera to the bip
                 UnsafeMethods.beginCamera(Encoding.UTF8.GetBytes(namedView.Name));
-                UnsafeMethods.setLocation((double)loc.X, (double)loc.Y, (double)loc.Z);
-                UnsafeMethods.setDirection((double)dir.X, (double)dir.Y, (double)dir.Z);
-                UnsafeMethods.setUp((double)up.X, (double)up.Y, (double)up.Z);
+                UnsafeMethods.setLocation(loc.X, loc.Y, loc.Z);
+                UnsafeMethods.setDirection(dir.X, dir.Y, dir.Z);
+                UnsafeMethods.setUp(up.X, up.Y, up.Z);
                 UnsafeMethods.setProjection(camera.IsParallelProjection);
                 UnsafeMethods.setFov(fov);
                 UnsafeMethods.endCamera();

@@ -31,8 +31,7 @@ namespace KeyShot
             {
                 showSaveMeth = dlgType.GetMethod("ShowSaveDialog");
             }
-            object retObj = showSaveMeth.Invoke(dlg, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.InvokeMethod, Type.DefaultBinder, null, null);
-            return (bool)retObj;
+            return (bool)showSaveMeth.Invoke(dlg, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.InvokeMethod, Type.DefaultBinder, null, null);
         }
         public override string EnglishName
         {
