@@ -441,11 +441,11 @@ namespace KeyShot
             }
         }
 
-        const UInt32 BASE_OVERWRITE_FLAG = 0x00010001;
+        const GroupFlags BASE_OVERWRITE_FLAG = GroupFlags.luxGROUP_NO_COLLAPSE | GroupFlags.luxGROUP_BODY;
 
         static GroupFlags GetObjectGroupFlags(bool updated)
         {
-            GroupFlags starting_flags = (GroupFlags)BASE_OVERWRITE_FLAG;
+            GroupFlags starting_flags = BASE_OVERWRITE_FLAG;
             if (updated)
             {
                 starting_flags |= GroupFlags.luxGROUP_REMOVE_UNUSED_OBJECTS;
@@ -506,7 +506,7 @@ namespace KeyShot
                 // A Layer consists of many different types of RhinoObjects
                 // Make a new group for each layer and add the layer name to it
                 UnsafeMethods.beginGroup(Encoding.UTF8.GetBytes(layer.Name));
-                UnsafeMethods.setFlags(0x00008001);
+                UnsafeMethods.setFlags((Int32)(GroupFlags.luxGROUP_NO_COLLAPSE | GroupFlags.luxGROUP_REMOVE_UNUSED_GROUPS));
                 // loop through each object on this layer and add it to the group
                 foreach (RhinoObject obj in Rhino.RhinoDoc.ActiveDoc.Objects.FindByLayer(layer))
                 {
@@ -583,7 +583,7 @@ namespace KeyShot
             outputViews(doc.Views);
             outputNamedViews(doc.NamedViews);
             UnsafeMethods.beginGroup(Encoding.UTF8.GetBytes(docName));
-            UnsafeMethods.setFlags(0x00008000);
+            UnsafeMethods.setFlags((Int32)GroupFlags.luxGROUP_REMOVE_UNUSED_GROUPS);
             List<Rhino.DocObjects.Layer> masterLayerParents = new List<Rhino.DocObjects.Layer>();
             foreach (Rhino.DocObjects.Layer l in doc.Layers)
             {
