@@ -92,7 +92,7 @@ namespace KeyShot
         /// escapes, so the path is unescaped before the folder is taken: "My%20Plugins" becomes "My
         /// Plugins". The result is the plug-in's folder, not the process working directory.
         /// </summary>
-        public static string getCurrentDirectory()
+        public static string getPlugInDirectory()
         {
             UriBuilder uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
             return Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path));
@@ -247,11 +247,11 @@ namespace KeyShot
         /// </summary>
         public static bool setup()
         {
-            string cwd = getCurrentDirectory();
+            string plugInDirectory = getPlugInDirectory();
             // IntPtr.Size is 8 in a 64-bit process, giving "<plug-in
             // folder>\x64\keyshot_rhino_plugin.dll"; a 32-bit process gets the x86 folder.
             string archPath = IntPtr.Size == 8 ? "\\x64\\" : "\\x86\\";
-            string dllPath = cwd + archPath + "keyshot_rhino_plugin.dll";
+            string dllPath = plugInDirectory + archPath + "keyshot_rhino_plugin.dll";
 
             utils = new DllLoadUtilsWindows();
 
